@@ -152,6 +152,12 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                                             }
                                             else
                                             {
+                                                relatedPPI = new RelatedPPI();
+                                                relatedPPI.PPI = ppiNumber;
+                                                relatedPPI.OriginSide = originSide;
+                                                relatedPPI.OwnerCompanyCode = ownerCode;
+                                                relatedPPI.ProcedureProfileInstanceRelatedPPIsId = ppi.Id;
+                                                relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
                                                 relatedPPI.FirstViewerUserCode = firstViewerCode;
                                                 relatedPPI.FirstViewerDate = node.EffectiveDate ?? DateTime.UtcNow;
                                                 relatedPPI.Persist();
@@ -564,7 +570,7 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                                     lock (relatedPPILock)
                                     {
                                         // check if exists
-                                        var relatedPPIs = RelatedPPI.Repository.GetRelatedPPIByOwnePPIWithNolock(procedureIdentifier, previousBuyerCompanyCode, null);
+                                        var relatedPPIs = RelatedPPI.Repository.GetRelatedPPIByOwnePPIWithNolock(procedureIdentifier, null, previousBuyerCompanyCode);
 
                                         if (relatedPPIs != null && relatedPPIs.Count > 0)
                                         {
@@ -893,9 +899,32 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
         }
 
 		private void SendMail(Dictionary<string, string> buList, Dictionary<string, string> userList, Dictionary<string, string> adhocList, string content, string subject)
-        { }
+        {
+            SaveOutboxItems(AlertTypeMail, subject, content, buList, userList, adhocList);
+        }
 		private void SendSms(Dictionary<string, string> buList, Dictionary<string, string> userList, Dictionary<string, string> adhocList, string content)
-        { }
+        {
+            SaveOutboxItems(AlertTypeSMS, null, content, buList, userList, adhocList);
+        }
+
+        // One outbox item a recipient (code or address, and name) for the engine to deliver on the channel
+        private static void SaveOutboxItems(string channel, string subject, string content, params Dictionary<string, string>[] recipientLists)
+        {
+            var outboxItems = new EntityList<OutboxItem>();
+
+            foreach (var recipient in recipientLists.SelectMany(list => list))
+            {
+                var outboxItem = new OutboxItem();
+                outboxItem.Channel = channel;
+                outboxItem.Recipient = recipient.Key;
+                outboxItem.RecipientName = recipient.Value;
+                outboxItem.Subject = subject;
+                outboxItem.Content = content;
+                outboxItems.Add(outboxItem);
+            }
+
+            OutboxItem.Repository.Save(outboxItems);
+        }
 
 		//Fill Recipients Lists
 		private static void FillRecipientsLists(
