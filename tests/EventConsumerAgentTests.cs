@@ -21,6 +21,7 @@ namespace AgentTests
         {
             Database.Current = new Database();
             Database.Current.ProcedureProfileInstances.Add(new ProcedureProfileInstance { Id = 1, UniqueIdentifier = "MK.1" });
+            Database.Current.RelatedPPIs.Add(new RelatedPPI { Id = 1, ProcedureProfileInstanceRelatedPPIsId = 1, PPI = "MK.2", OwnerCompanyCode = "BIDCO", Order = 3 });
         }
 
         // Does the engine's part: the event as XML in an inbox item, and one recipient an address
@@ -68,22 +69,167 @@ namespace AgentTests
         [Fact]
         public void AFirstViewCreatesTheMissingRelatedPPIWithItsFirstViewer()
         {
-            Process("DocumentFirstView", "ppi=MK.2;side=Buyer;owner=BIDCO;viewer=jdoe;market=MK", Box);
+            Process("DocumentFirstView", "ppi=MK.3;side=Buyer;owner=NEWCO;viewer=jdoe;market=MK", Box);
 
-            var relatedPPI = Assert.Single(Database.Current.RelatedPPIs);
-            Assert.Equal("MK.2 Buyer BIDCO 1 MK jdoe " + ev.EffectiveDate, relatedPPI.PPI + " " + relatedPPI.OriginSide + " " + relatedPPI.OwnerCompanyCode + " " + relatedPPI.ProcedureProfileInstanceRelatedPPIsId + " " + relatedPPI.OwnerMarketplaceCode + " " + relatedPPI.FirstViewerUserCode + " " + relatedPPI.FirstViewerDate);
+            var relatedPPI = Database.Current.RelatedPPIs[1];
+            Assert.Equal("MK.3 Buyer NEWCO 1 MK jdoe " + ev.EffectiveDate, relatedPPI.PPI + " " + relatedPPI.OriginSide + " " + relatedPPI.OwnerCompanyCode + " " + relatedPPI.ProcedureProfileInstanceRelatedPPIsId + " " + relatedPPI.OwnerMarketplaceCode + " " + relatedPPI.FirstViewerUserCode + " " + relatedPPI.FirstViewerDate);
             Assert.Single(Database.Current.BusinessEvents);
         }
 
         [Fact]
         public void AnAuthorityChangeMovesThePreviousBuyersRelatedPPIsToTheNewBuyer()
         {
-            Database.Current.RelatedPPIs.Add(new RelatedPPI { Id = 1, ProcedureProfileInstanceRelatedPPIsId = 1, PPI = "MK.2", OwnerCompanyCode = "OLDCO" });
             Database.Current.RelatedPPIs.Add(new RelatedPPI { Id = 2, ProcedureProfileInstanceRelatedPPIsId = 1, PPI = "MK.3", OwnerCompanyCode = "OTHERCO" });
 
-            Process("OPPORTUNITY_REPLYINGAUTHORITY_CHANGED", "previous=OLDCO;new=NEWCO", Box);
+            Process("OPPORTUNITY_REPLYINGAUTHORITY_CHANGED", "previous=BIDCO;new=NEWCO", Box);
 
             Assert.Equal(new[] { "NEWCO", "OTHERCO" }, Database.Current.RelatedPPIs.Select(o => o.OwnerCompanyCode));
+        }
+
+        [Fact]
+        public void AFirstViewGivesTheRelatedPPIItsFirstViewer()
+        {
+            Process("DocumentFirstView", "ppi=MK.2;side=Buyer;owner=BIDCO;viewer=jdoe;market=MK", Box);
+
+            var relatedPPI = Assert.Single(Database.Current.RelatedPPIs);
+            Assert.Equal("jdoe " + ev.EffectiveDate + " MK", relatedPPI.FirstViewerUserCode + " " + relatedPPI.FirstViewerDate + " " + relatedPPI.OwnerMarketplaceCode);
+            Assert.Single(Database.Current.BusinessEvents);
+        }
+
+        [Fact]
+        public void ASecondFirstViewInABoxIsNotStoredAgain()
+        {
+            Process("DocumentFirstView", null, Box);
+
+            Process("DocumentFirstView", "ppi=MK.2;side=Buyer;owner=BIDCO;viewer=jdoe;market=MK", Box);
+
+            Assert.Single(Database.Current.BusinessEvents);
+            Assert.Null(Database.Current.RelatedPPIs[0].FirstViewerUserCode);
+        }
+
+        [Fact]
+        public void AViewCreatesTheRelatedPPIOrKeepsItsFirstViewerAndSetsItsLastViewer()
+        {
+            Database.Current.RelatedPPIs[0].FirstViewerUserCode = "bob";
+            Database.Current.RelatedPPIs[0].FirstViewerDate = new DateTime(2026, 11, 1);
+
+            Process("DocumentView", "ppi=MK.2;side=Buyer;owner=BIDCO;viewer=ann;market=MK", Box);
+            Process("DocumentView", "ppi=MK.3;side=Buyer;owner=NEWCO;viewer=ann;market=MK", Box);
+
+            Assert.Equal(new[] { "MK.2 bob ann", "MK.3 ann ann" }, Database.Current.RelatedPPIs.Select(o => o.PPI + " " + o.FirstViewerUserCode + " " + o.LastViewerUserCode));
+            Assert.Equal(ev.EffectiveDate, Database.Current.RelatedPPIs[1].FirstViewerDate);
+        }
+
+        [Fact]
+        public void APPICreationCreatesTheRelatedPPIWithItsStateAndArrivalOrder()
+        {
+            Process("PPI_CREATED", "ppi=MK.3;side=Seller;owner=NEWCO;state=Invited;market=MK;dossier=D3;show=true", Box);
+
+            var relatedPPI = Database.Current.RelatedPPIs[1];
+            Assert.Equal("MK.3 Seller NEWCO Invited 4 D3", relatedPPI.PPI + " " + relatedPPI.OriginSide + " " + relatedPPI.OwnerCompanyCode + " " + relatedPPI.State + " " + relatedPPI.Order + " " + relatedPPI.DossierUniqueIdentifier);
+            Assert.Single(Database.Current.BusinessEvents);
+        }
+
+        [Fact]
+        public void ARegistrationToReplyConfirmsTheInterestInReplying()
+        {
+            Process("REGISTER_TO_REPLY", "ppi=MK.3;side=Buyer;owner=NEWCO;market=MK;dossier=D3", Box);
+
+            var relatedPPI = Database.Current.RelatedPPIs[1];
+            Assert.Equal("MK.3 DirectBidder True " + ev.EffectiveDate, relatedPPI.PPI + " " + relatedPPI.State + " " + relatedPPI.ConfirmedInterestInReplying + " " + relatedPPI.InterestInReplyingDate);
+            Assert.Empty(Database.Current.BusinessEvents);
+        }
+
+        [Fact]
+        public void ARegistrationToReplyOfTheProceduresOwnPPIIsNotRecorded()
+        {
+            Process("REGISTER_TO_REPLY", "ppi=MK.1;side=Buyer;owner=ACME;market=MK;dossier=D1", Box);
+
+            Assert.Single(Database.Current.RelatedPPIs);
+        }
+
+        [Fact]
+        public void InterestSetsTheInterestDateAndStateAndNoInterestClearsThem()
+        {
+            Process("INTERESTED", "ppi=MK.2;side=Buyer;owner=BIDCO;-=;market=MK;dossier=D2", Box);
+            Assert.Equal(ev.EffectiveDate + " DirectBidder", Database.Current.RelatedPPIs[0].InterestedRegistryDate + " " + Database.Current.RelatedPPIs[0].State);
+
+            Process("NOT_INTERESTED", "ppi=MK.2;side=Buyer;owner=BIDCO;-=;market=MK;dossier=D2", Box);
+            Assert.Equal(" NotInterested", Database.Current.RelatedPPIs[0].InterestedRegistryDate + " " + Database.Current.RelatedPPIs[0].State);
+        }
+
+        [Fact]
+        public void APPIUpdateCreatesTheMissingRelatedPPI()
+        {
+            Process("PPI_UPDATED", "ppi=MK.3;side=Buyer;owner=NEWCO;state=Invited;market=MK;dossier=D3;show=true;viewer=ann", Box);
+
+            var relatedPPI = Database.Current.RelatedPPIs[1];
+            Assert.Equal("MK.3 Invited 4 ann " + ev.EffectiveDate, relatedPPI.PPI + " " + relatedPPI.State + " " + relatedPPI.Order + " " + relatedPPI.FirstViewerUserCode + " " + relatedPPI.FirstViewerDate);
+        }
+
+        [Fact]
+        public void APPIUpdateTakesTheStateOnlyFromANewerEventAndKeepsTheEarliestFirstViewer()
+        {
+            var relatedPPI = Database.Current.RelatedPPIs[0];
+            relatedPPI.State = RelatedPPIStateEnum.Invited;
+            relatedPPI.LastUpdateEffectiveDate = new DateTime(2026, 12, 5);
+            relatedPPI.FirstViewerUserCode = "bob";
+            relatedPPI.FirstViewerDate = new DateTime(2026, 12, 3);
+
+            Process("PPI_UPDATED", "ppi=MK.2;side=Buyer;owner=BIDCO;state=DirectBidder;market=MK;dossier=D2;show=true;viewer=ann", Box);
+            Assert.Equal("Invited ann", Database.Current.RelatedPPIs[0].State + " " + Database.Current.RelatedPPIs[0].FirstViewerUserCode);
+
+            ev.EffectiveDate = new DateTime(2026, 12, 10);
+            Process("PPI_UPDATED", "ppi=MK.2;side=Buyer;owner=BIDCO;state=NotInterested;market=MK;dossier=D2;show=true;viewer=joe", Box);
+            Assert.Equal("NotInterested Invited ann", Database.Current.RelatedPPIs[0].State + " " + Database.Current.RelatedPPIs[0].PreviousState + " " + Database.Current.RelatedPPIs[0].FirstViewerUserCode);
+        }
+
+        [Fact]
+        public void AReplyStateChangeStoresAWeightedFeedbackRecordAndShowsANewHighestState()
+        {
+            ev.SourceIdentifier = "MK.R1";
+            ev.HideFromWall = true;
+
+            Process("REPLY_STATE_CHANGE", "state=ReplyConfirmed;lot=L1;envelope=", Box);
+
+            var record = Assert.Single(Database.Current.TotalFeedbackInfos);
+            Assert.Equal("MK.R1 ReplyConfirmed 6 L1 True", record.ReplyIdentifier + " " + record.BuyerState + " " + record.BuyerStateWeight + " " + record.LotIdentifier + " " + (record.EnvelopeName == null));
+            var stored = Assert.Single(Database.Current.BusinessEvents);
+            Assert.False(stored.HideFromWall);
+            Assert.Equal(record.Id, Assert.Single(stored.TotalFeedbackInfo).Id);
+        }
+
+        [Fact]
+        public void AReplyStateChangeRefusesAnEmptySourceIdentifierAndNeverHidesAShownEvent()
+        {
+            ev.SourceIdentifier = "";
+            Assert.Throws<ArgumentNullException>(() => Process("REPLY_STATE_CHANGE", "state=ReplyConfirmed;lot=;envelope=", Box));
+
+            Database.Current.TotalFeedbackInfos.Add(new TotalFeedbackInfo { Id = 1, ReplyIdentifier = "MK.R1", EffectiveDate = new DateTime(2026, 11, 1), BuyerState = BuyerStateEnum.ValidationValid, BuyerStateWeight = 8 });
+            ev.SourceIdentifier = "MK.R1";
+            ev.HideFromWall = false;
+
+            Process("REPLY_STATE_CHANGE", "state=ReplyConfirmed;lot=;envelope=", Box);
+
+            Assert.False(Assert.Single(Database.Current.BusinessEvents).HideFromWall);
+        }
+
+        [Fact]
+        public void AContentWithOneCharacterBeforeTheXmlIsRead()
+        {
+            contentPrefix = "?";
+
+            Process("MESSAGE_SENT", null, Box);
+
+            Assert.Equal("MK.1", Assert.Single(Database.Current.BusinessEvents).SourceIdentifier);
+        }
+
+        [Fact]
+        public void AnEventOfAnotherMarketplaceThanItsProcedureBoxFailsTheItem()
+        {
+            Assert.Throws<Exception>(() => Process("MESSAGE_SENT", null, "PROCEDURE:XX.1"));
+
+            Assert.Empty(Database.Current.BusinessEvents);
         }
     }
 }
