@@ -441,7 +441,7 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                                                 relatedPPI.Order = GetRelatedPPIArrivalOrder(ppi); //So order is correctly managed when first view event arives before Ppi Creation Event
                                                 relatedPPI.LastAttachedMessage = node.AttachedMessage;
                                                 relatedPPI.PreviousState = relatedPPI.State;
-                                                relatedPPI.State = RelatedPPIStateEnum.DirectBidder;
+                                                relatedPPI.State = RelatedPPIStateEnum.NotInterested;
                                                 relatedPPI.InterestedRegistryDate = null;
                                                 relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
                                                 relatedPPI.DossierUniqueIdentifier = dossierUniqueIdentifier;
@@ -514,12 +514,13 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                                                 {
                                                     relatedPPI.PreviousState = relatedPPI.State;
                                                     relatedPPI.State = newState;
+                                                    relatedPPI.LastUpdateEffectiveDate = node.EffectiveDate;
                                                 }
 
                                                 // The first viewer is replaced only when none exists
-                                                // or this event predates the stored one. This keeps
+                                                // or this dated event predates the stored one. This keeps
                                                 // the earliest view.
-                                                if (relatedPPI.FirstViewerDate == null || relatedPPI.FirstViewerDate.Value.CompareTo(node.EffectiveDate) > 0)
+                                                if (relatedPPI.FirstViewerDate == null || (node.EffectiveDate != null && relatedPPI.FirstViewerDate.Value.CompareTo(node.EffectiveDate) > 0))
                                                 {
                                                     relatedPPI.FirstViewerUserCode = firstViewerUserCode; // Only update if first viewer is empty or more recent than the new one, because this is an event from the past
                                                     relatedPPI.FirstViewerDate = node.EffectiveDate;
@@ -1014,14 +1015,14 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                 {
                     if (item.AlertType == AlertTypeSMS)
                     {
-                        if (!smsAdhoc.ContainsKey(item.SecuritySMSNumber))
+                        if (!string.IsNullOrEmpty(item.SecuritySMSNumber) && !smsAdhoc.ContainsKey(item.SecuritySMSNumber))
                         {
                             smsAdhoc.Add(item.SecuritySMSNumber, item.Name);
                         }
                     }
                     else if (item.AlertType == AlertTypeMail)
                     {
-                        if (!mailsAdhoc.ContainsKey(item.EmailAddress))
+                        if (!string.IsNullOrEmpty(item.EmailAddress) && !mailsAdhoc.ContainsKey(item.EmailAddress))
                         {
                             mailsAdhoc.Add(item.EmailAddress, item.Name);
                         }

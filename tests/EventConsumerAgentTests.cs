@@ -57,6 +57,7 @@ namespace AgentTests
                 new GetPPIAlertRecipientsBySubscriptionQueryResultSet { SubscriptionId = 1, AlertType = "SMS", Name = "Sales", TargetBusinessUnitCode = "SALES" },
                 new GetPPIAlertRecipientsBySubscriptionQueryResultSet { SubscriptionId = 1, AlertType = "MAIL", Name = "Ann", EmailAddress = "ann@example.org" },
                 new GetPPIAlertRecipientsBySubscriptionQueryResultSet { SubscriptionId = 1, AlertType = "SMS", Name = "Ann", SecuritySMSNumber = "+100" },
+                new GetPPIAlertRecipientsBySubscriptionQueryResultSet { SubscriptionId = 1, AlertType = "SMS", Name = "Max", EmailAddress = "max@example.org" },
                 new GetPPIAlertRecipientsBySubscriptionQueryResultSet { SubscriptionId = 2, AlertType = "MAIL", Name = "Bob", TargetUserCode = "bob" }
             });
 
@@ -156,6 +157,9 @@ namespace AgentTests
 
             Process("NOT_INTERESTED", "ppi=MK.2;side=Buyer;owner=BIDCO;-=;market=MK;dossier=D2", Box);
             Assert.Equal(" NotInterested", Database.Current.RelatedPPIs[0].InterestedRegistryDate + " " + Database.Current.RelatedPPIs[0].State);
+
+            Process("NOT_INTERESTED", "ppi=MK.3;side=Buyer;owner=NEWCO;-=;market=MK;dossier=D3", Box);
+            Assert.Equal("MK.3 NotInterested", Database.Current.RelatedPPIs[1].PPI + " " + Database.Current.RelatedPPIs[1].State);
         }
 
         [Fact]
@@ -182,6 +186,13 @@ namespace AgentTests
             ev.EffectiveDate = new DateTime(2026, 12, 10);
             Process("PPI_UPDATED", "ppi=MK.2;side=Buyer;owner=BIDCO;state=NotInterested;market=MK;dossier=D2;show=true;viewer=joe", Box);
             Assert.Equal("NotInterested Invited ann", Database.Current.RelatedPPIs[0].State + " " + Database.Current.RelatedPPIs[0].PreviousState + " " + Database.Current.RelatedPPIs[0].FirstViewerUserCode);
+
+            // A late event between the two, then one without a date, change neither the state nor the first viewer
+            ev.EffectiveDate = new DateTime(2026, 12, 7);
+            Process("PPI_UPDATED", "ppi=MK.2;side=Buyer;owner=BIDCO;state=Invited;market=MK;dossier=D2;show=true;viewer=max", Box);
+            ev.EffectiveDate = null;
+            Process("PPI_UPDATED", "ppi=MK.2;side=Buyer;owner=BIDCO;state=Invited;market=MK;dossier=D2;show=true;viewer=max", Box);
+            Assert.Equal("NotInterested ann " + new DateTime(2026, 12, 1), Database.Current.RelatedPPIs[0].State + " " + Database.Current.RelatedPPIs[0].FirstViewerUserCode + " " + Database.Current.RelatedPPIs[0].FirstViewerDate);
         }
 
         [Fact]
