@@ -99,10 +99,9 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                     // Get current eventbox
                     var currentBox = eventBoxes.Find(o => o.Id == eventBoxId);
 
-                    // Despite its name, this flag decides whether the event is kept. Only events
-                    // with it still true are added to the save list. A case that sets it to false
-                    // drops the event for this box.
-                    var hideFromWall = true;
+                    // Only events with this flag still true are added to the save list. A case
+                    // that sets it to false drops the event for this box.
+                    var keepEvent = true;
 
                     // Pre save event validations
                     switch (node.EventTypeName)
@@ -115,7 +114,7 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                             {
                                 // The first view was already recorded in this box, so this
                                 // duplicate is not saved again.
-                                hideFromWall = false;
+                                keepEvent = false;
                             }
                             else
                             {
@@ -235,7 +234,7 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                                 var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier);
                                 if (ppi != null)
                                 {
-                                    hideFromWall = false;
+                                    keepEvent = false;
 
                                     lock (relatedPPILock)
                                     {
@@ -250,7 +249,7 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                                         {
                                             // The optional seventh field overrides whether the
                                             // event is saved; "true" keeps it.
-                                            hideFromWall = bool.Parse(ppiDetails[6].Split("=".ToCharArray())[1]);
+                                            keepEvent = bool.Parse(ppiDetails[6].Split("=".ToCharArray())[1]);
                                         }
 
                                         // check if exists
@@ -289,7 +288,7 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                                 var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier);
                                 if (ppi != null)
                                 {
-                                    hideFromWall = false;
+                                    keepEvent = false;
 
                                     lock (relatedPPILock)
                                     {
@@ -301,7 +300,7 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                                         var dossierUniqueIdentifier = ppiDetails[4].Split("=".ToCharArray())[1];
                                         if (ppiDetails.Count() >= 6)
                                         {
-                                            hideFromWall = bool.Parse(ppiDetails[5].Split("=".ToCharArray())[1]);
+                                            keepEvent = bool.Parse(ppiDetails[5].Split("=".ToCharArray())[1]);
                                         }
 
                                         // An ExtraInfo PPI equal to the procedure's own identifier
@@ -675,7 +674,7 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                             break;
                     }
 
-                    if (hideFromWall)
+                    if (keepEvent)
                     {
                         // Defensive code - so everybody can access their procedure event box
                         if (EventBoxHelper.IsProcedureEventBoxAddress(node.BusinessEventBoxEvents.Address))
