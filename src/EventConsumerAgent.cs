@@ -633,7 +633,6 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                                 buyerStateRec.Persist();
 
                                 // Calculate highest buyer state for procedure reply layer
-                                var userCode = CommonSettings.SystemUserCode;
                                 var applicationInfo = new Fenlalio.CommonLibrary.BusinessTransactions.ApplicationInfo()
                                 {
                                     ClientApplicationName = CommonSettings.ApplicationName,
@@ -644,7 +643,7 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                                     applicationInfo,
                                     new Fenlalio.CommonLibrary.BusinessTransactions.SessionInfo()
                                     {
-                                        ResponsibleUser = userCode,
+                                        ResponsibleUser = CommonSettings.SystemUserCode,
                                         LoggedCompanyCode = item.CompanyCode
                                     },
                                     new Fenlalio.CommonLibrary.BusinessTransactions.ProcessInfo()))
