@@ -26,231 +26,161 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
 
         public override IEnumerable<ProcessReport> ProcessItem(InboxItem item, IEnumerable<CommunicationAddress> targetRecipients)
         {
-            try
+            // Fix event data
+            if (!item.ContentData.StartsWith("<"))
             {
-                // Fix event data
-                if (!item.ContentData.StartsWith("<"))
+                // Content that does not open with '<' loses exactly one leading character so
+                // the XML deserializer sees the root element first. Only that single character
+                // is dropped.
+                item.ContentData = item.ContentData.Remove(0, 1);
+            }
+
+            // get event from item content
+            var ev = BaseEntityDeserializer.DeserializeFromXml<NextWay.CommonBusiness.Entities.Events.BusinessEvent>(item.ContentData);
+
+            // get all event boxes from all cas
+            var adds = targetRecipients.Select(rec => rec.Fields.First(fld => fld.Name == AddressFieldNameEnum.Address).Value);
+
+            // Get any existing event boxes
+            var eventBoxes = EventBoxHelper.GetEventBoxessFromAddresses(adds, false).ToList();
+
+            // would get the adds that are not registered as boxes
+            var nonExistantEventBoxes = adds.Except(eventBoxes.Select(b => b.Address));
+
+            IEventBoxCreatorPlugin eventBoxCreatorPlugin = null;
+
+            // Register new eventbox addresses to businesseventbox
+            if (nonExistantEventBoxes.Count() > 0)
+            {
+                lock (businessEventBoxLock)
                 {
-                    // Content that does not open with '<' loses exactly one leading character so
-                    // the XML deserializer sees the root element first. Only that single character
-                    // is dropped.
-                    item.ContentData = item.ContentData.Remove(0, 1);
-                }
+                    // The boxes are queried again under the lock because another thread may
+                    // have created some of them since the first check. Without the re-check,
+                    // boxes could be created twice. The lock is static, so it serializes only
+                    // within this process.
+                    eventBoxes = EventBoxHelper.GetEventBoxessFromAddresses(adds, false).ToList();
+                    nonExistantEventBoxes = adds.Except(eventBoxes.Select(b => b.Address));
 
-                // get event from item content
-                var ev = BaseEntityDeserializer.DeserializeFromXml<NextWay.CommonBusiness.Entities.Events.BusinessEvent>(item.ContentData);
-
-                // get all event boxes from all cas
-                var adds = targetRecipients.Select(rec => rec.Fields.First(fld => fld.Name == AddressFieldNameEnum.Address).Value);
-
-                // Get any existing event boxes
-                var eventBoxes = EventBoxHelper.GetEventBoxessFromAddresses(adds, false).ToList();
-
-                // would get the adds that are not registered as boxes
-                var nonExistantEventBoxes = adds.Except(eventBoxes.Select(b => b.Address));
-
-                IEventBoxCreatorPlugin eventBoxCreatorPlugin = null;
-
-                // Register new eventbox addresses to businesseventbox
-                if (nonExistantEventBoxes.Count() > 0)
-                {
-                    lock (businessEventBoxLock)
+                    if (nonExistantEventBoxes.Count() > 0)
                     {
-                        // The boxes are queried again under the lock because another thread may
-                        // have created some of them since the first check. Without the re-check,
-                        // boxes could be created twice. The lock is static, so it serializes only
-                        // within this process.
-                        eventBoxes = EventBoxHelper.GetEventBoxessFromAddresses(adds, false).ToList();
-                        nonExistantEventBoxes = adds.Except(eventBoxes.Select(b => b.Address));
+                        var newEventBoxes = new EntityList<NextWay.CommonBusiness.Entities.Events.BusinessEventBox>();
 
-                        if (nonExistantEventBoxes.Count() > 0)
+                        NextWay.CommonBusiness.Entities.Events.BusinessEventBox newEventBox = null;
+
+                        foreach (var newEventBoxAddress in nonExistantEventBoxes)
                         {
-                            var newEventBoxes = new EntityList<NextWay.CommonBusiness.Entities.Events.BusinessEventBox>();
+                            // Get business event box
+                            eventBoxCreatorPlugin = NextWay.CommonBusiness.Library.IEventBoxCreatorPlugin.EventCreatorFactory.GetEventBoxCreatorPlugin(newEventBoxAddress);
 
-                            NextWay.CommonBusiness.Entities.Events.BusinessEventBox newEventBox = null;
-
-                            foreach (var newEventBoxAddress in nonExistantEventBoxes)
-                            {
-                                // Get business event box
-                                eventBoxCreatorPlugin = NextWay.CommonBusiness.Library.IEventBoxCreatorPlugin.EventCreatorFactory.GetEventBoxCreatorPlugin(newEventBoxAddress);
-
-                                newEventBox = eventBoxCreatorPlugin.CreateEventBox(newEventBoxAddress);
-                                eventBoxes.Add(newEventBox);
-                                newEventBoxes.Add(newEventBox);
-                            }
-
-                            NextWay.CommonBusiness.Entities.Events.BusinessEventBox.Repository.Save(newEventBoxes);
+                            newEventBox = eventBoxCreatorPlugin.CreateEventBox(newEventBoxAddress);
+                            eventBoxes.Add(newEventBox);
+                            newEventBoxes.Add(newEventBox);
                         }
+
+                        NextWay.CommonBusiness.Entities.Events.BusinessEventBox.Repository.Save(newEventBoxes);
                     }
                 }
+            }
 
-                var eventBoxesIds = eventBoxes.Select(box => box.Id);
-                var events = new List<BusinessEvent>();
+            var eventBoxesIds = eventBoxes.Select(box => box.Id);
+            var events = new List<BusinessEvent>();
 
-                // Create event for each event box
-                foreach (var eventBoxId in eventBoxesIds)
+            // Create event for each event box
+            foreach (var eventBoxId in eventBoxesIds)
+            {
+                // Clone ev template for each eventbox
+                ev.BusinessEventBoxEventsId = eventBoxId;
+
+                // Save in accordance with current box id
+                var node = ev.Clone(true);
+
+                // Get current eventbox
+                var currentBox = eventBoxes.Find(o => o.Id == eventBoxId);
+
+                // Only events with this flag still true are added to the save list. A case
+                // that sets it to false drops the event for this box.
+                var keepEvent = true;
+
+                // Pre save event validations
+                switch (node.EventTypeName)
                 {
-                    // Clone ev template for each eventbox
-                    ev.BusinessEventBoxEventsId = eventBoxId;
+                    case "DocumentFirstView":
 
-                    // Save in accordance with current box id
-                    var node = ev.Clone(true);
+                        var result = BusinessEvent.Repository.FirstViewEventAlreadyAppearsInEventBox(currentBox.Address, node.SourceIdentifier, node.AuthorCompanyCode, "DocumentFirstView");
 
-                    // Get current eventbox
-                    var currentBox = eventBoxes.Find(o => o.Id == eventBoxId);
-
-                    // Only events with this flag still true are added to the save list. A case
-                    // that sets it to false drops the event for this box.
-                    var keepEvent = true;
-
-                    // Pre save event validations
-                    switch (node.EventTypeName)
-                    {
-                        case "DocumentFirstView":
-
-                            var result = BusinessEvent.Repository.FirstViewEventAlreadyAppearsInEventBox(currentBox.Address, node.SourceIdentifier, node.AuthorCompanyCode, "DocumentFirstView");
-
-                            if (result != null)
-                            {
-                                // The first view was already recorded in this box, so this
-                                // duplicate is not saved again.
-                                keepEvent = false;
-                            }
-                            else
-                            {
-                                // routine to update firstViewerDate
-                                if (!string.IsNullOrEmpty(node.ExtraInfo))
-                                {
-                                    var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(currentBox.Address);
-                                    var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier, true, true);
-
-                                    lock (relatedPPILock)
-                                    {
-                                        if (ppi != null && ppi.RelatedPPIs != null)
-                                        {
-                                            // ExtraInfo is positional: "key=value" pairs separated
-                                            // by ';', read by index. For example, in "a=X;b=Y" the
-                                            // value at index 1 is "Y". A value that itself
-                                            // contains '=' is cut at the first '='.
-                                            var ppiNumber = node.ExtraInfo.Split(";".ToCharArray())[0].Split("=".ToCharArray())[1];
-                                            var originSide = (ProcedureOriginSideEnum)Enum.Parse(typeof(ProcedureOriginSideEnum), node.ExtraInfo.Split(";".ToCharArray())[1].Split("=".ToCharArray())[1]);
-                                            var ownerCode = node.ExtraInfo.Split(";".ToCharArray())[2].Split("=".ToCharArray())[1];
-                                            var firstViewerCode = node.ExtraInfo.Split(";".ToCharArray())[3].Split("=".ToCharArray())[1];
-                                            var ownerMarketCode = node.ExtraInfo.Split(";".ToCharArray())[4].Split("=".ToCharArray())[1];
-
-                                            var relatedPPI = ppi.RelatedPPIs.Find(o => o.PPI == ppiNumber && o.OwnerCompanyCode == ownerCode);
-                                            if (relatedPPI != null)
-                                            {
-                                                relatedPPI.PPI = ppiNumber;
-                                                relatedPPI.OriginSide = originSide;
-                                                relatedPPI.OwnerCompanyCode = ownerCode;
-                                                relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
-                                                relatedPPI.FirstViewerUserCode = firstViewerCode;
-                                                relatedPPI.FirstViewerDate = node.EffectiveDate ?? DateTime.UtcNow;
-                                                relatedPPI.Persist();
-                                            }
-                                            else
-                                            {
-                                                relatedPPI = new RelatedPPI();
-                                                relatedPPI.PPI = ppiNumber;
-                                                relatedPPI.OriginSide = originSide;
-                                                relatedPPI.OwnerCompanyCode = ownerCode;
-                                                relatedPPI.ProcedureProfileInstanceRelatedPPIsId = ppi.Id;
-                                                relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
-                                                relatedPPI.FirstViewerUserCode = firstViewerCode;
-                                                relatedPPI.FirstViewerDate = node.EffectiveDate ?? DateTime.UtcNow;
-                                                relatedPPI.Persist();
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                            break;
-
-                        case "DocumentView":
-                            {
-                                if (!string.IsNullOrEmpty(node.ExtraInfo))
-                                {
-                                    var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(currentBox.Address);
-                                    var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier, true, true);
-
-                                    lock (relatedPPILock)
-                                    {
-                                        if (ppi != null)
-                                        {
-                                            var ppiNumber = node.ExtraInfo.Split(";".ToCharArray())[0].Split("=".ToCharArray())[1];
-                                            var originSide = (ProcedureOriginSideEnum)Enum.Parse(typeof(ProcedureOriginSideEnum), node.ExtraInfo.Split(";".ToCharArray())[1].Split("=".ToCharArray())[1]);
-                                            var ownerCode = node.ExtraInfo.Split(";".ToCharArray())[2].Split("=".ToCharArray())[1];
-                                            var viewerCode = node.ExtraInfo.Split(";".ToCharArray())[3].Split("=".ToCharArray())[1];
-                                            var ownerMarketCode = node.ExtraInfo.Split(";".ToCharArray())[4].Split("=".ToCharArray())[1];
-
-                                            // check if exists
-                                            var relatedPPIs = RelatedPPI.Repository.GetRelatedPPIByOwnePPIWithNolock(procedureIdentifier, ppiNumber, ownerCode);
-
-                                            if (relatedPPIs == null || relatedPPIs.Count == 0)
-                                            {
-                                                // create
-
-                                                var relatedPPI = new RelatedPPI();
-                                                relatedPPI.PPI = ppiNumber;
-                                                relatedPPI.OriginSide = originSide;
-                                                relatedPPI.OwnerCompanyCode = ownerCode;
-                                                relatedPPI.ProcedureProfileInstanceRelatedPPIsId = ppi.Id;
-                                                relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
-                                                relatedPPI.LastViewerUserCode = viewerCode;
-                                                relatedPPI.LastViewerDate = node.EffectiveDate ?? DateTime.UtcNow;
-                                                relatedPPI.FirstViewerUserCode = viewerCode;
-                                                relatedPPI.FirstViewerDate = node.EffectiveDate ?? DateTime.UtcNow;
-
-                                                relatedPPI.Persist();
-                                            }
-                                            else
-                                            {
-                                                // update
-                                                foreach (var relatedPPI in relatedPPIs)
-                                                {
-                                                    if (relatedPPI.FirstViewerDate == null)
-                                                    {
-                                                        relatedPPI.FirstViewerDate = node.EffectiveDate ?? DateTime.UtcNow;
-                                                        relatedPPI.FirstViewerUserCode = viewerCode;
-                                                    }
-
-                                                    relatedPPI.LastViewerUserCode = viewerCode;
-
-                                                    relatedPPI.LastViewerDate = node.EffectiveDate ?? DateTime.UtcNow;
-
-                                                    relatedPPI.Persist();
-                                                }
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                            break;
-
-                        case "PPI_CREATED":
+                        if (result != null)
+                        {
+                            // The first view was already recorded in this box, so this
+                            // duplicate is not saved again.
+                            keepEvent = false;
+                        }
+                        else
+                        {
+                            // routine to update firstViewerDate
+                            if (!string.IsNullOrEmpty(node.ExtraInfo))
                             {
                                 var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(currentBox.Address);
-                                var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier);
-                                if (ppi != null)
-                                {
-                                    keepEvent = false;
+                                var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier, true, true);
 
-                                    lock (relatedPPILock)
+                                lock (relatedPPILock)
+                                {
+                                    if (ppi != null && ppi.RelatedPPIs != null)
                                     {
-                                        var ppiDetails = node.ExtraInfo.Split(";".ToCharArray());
-                                        var ppiNumber = ppiDetails[0].Split("=".ToCharArray())[1];
-                                        var originSide = (ProcedureOriginSideEnum)Enum.Parse(typeof(ProcedureOriginSideEnum), ppiDetails[1].Split("=".ToCharArray())[1]);
-                                        var ownerCode = ppiDetails[2].Split("=".ToCharArray())[1];
-                                        var newState = (RelatedPPIStateEnum)Enum.Parse(typeof(RelatedPPIStateEnum), ppiDetails[3].Split("=".ToCharArray())[1]);
-                                        var ownerMarketCode = ppiDetails[4].Split("=".ToCharArray())[1];
-                                        var dossierUniqueIdentifier = ppiDetails[5].Split("=".ToCharArray())[1];
-                                        if (ppiDetails.Count() >= 7)
+                                        // ExtraInfo is positional: "key=value" pairs separated
+                                        // by ';', read by index. For example, in "a=X;b=Y" the
+                                        // value at index 1 is "Y". A value that itself
+                                        // contains '=' is cut at the first '='.
+                                        var ppiNumber = node.ExtraInfo.Split(";".ToCharArray())[0].Split("=".ToCharArray())[1];
+                                        var originSide = (ProcedureOriginSideEnum)Enum.Parse(typeof(ProcedureOriginSideEnum), node.ExtraInfo.Split(";".ToCharArray())[1].Split("=".ToCharArray())[1]);
+                                        var ownerCode = node.ExtraInfo.Split(";".ToCharArray())[2].Split("=".ToCharArray())[1];
+                                        var firstViewerCode = node.ExtraInfo.Split(";".ToCharArray())[3].Split("=".ToCharArray())[1];
+                                        var ownerMarketCode = node.ExtraInfo.Split(";".ToCharArray())[4].Split("=".ToCharArray())[1];
+
+                                        var relatedPPI = ppi.RelatedPPIs.Find(o => o.PPI == ppiNumber && o.OwnerCompanyCode == ownerCode);
+                                        if (relatedPPI != null)
                                         {
-                                            // The optional seventh field overrides whether the
-                                            // event is saved; "true" keeps it.
-                                            keepEvent = bool.Parse(ppiDetails[6].Split("=".ToCharArray())[1]);
+                                            relatedPPI.PPI = ppiNumber;
+                                            relatedPPI.OriginSide = originSide;
+                                            relatedPPI.OwnerCompanyCode = ownerCode;
+                                            relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
+                                            relatedPPI.FirstViewerUserCode = firstViewerCode;
+                                            relatedPPI.FirstViewerDate = node.EffectiveDate ?? DateTime.UtcNow;
+                                            relatedPPI.Persist();
                                         }
+                                        else
+                                        {
+                                            relatedPPI = new RelatedPPI();
+                                            relatedPPI.PPI = ppiNumber;
+                                            relatedPPI.OriginSide = originSide;
+                                            relatedPPI.OwnerCompanyCode = ownerCode;
+                                            relatedPPI.ProcedureProfileInstanceRelatedPPIsId = ppi.Id;
+                                            relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
+                                            relatedPPI.FirstViewerUserCode = firstViewerCode;
+                                            relatedPPI.FirstViewerDate = node.EffectiveDate ?? DateTime.UtcNow;
+                                            relatedPPI.Persist();
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                        break;
+
+                    case "DocumentView":
+                        {
+                            if (!string.IsNullOrEmpty(node.ExtraInfo))
+                            {
+                                var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(currentBox.Address);
+                                var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier, true, true);
+
+                                lock (relatedPPILock)
+                                {
+                                    if (ppi != null)
+                                    {
+                                        var ppiNumber = node.ExtraInfo.Split(";".ToCharArray())[0].Split("=".ToCharArray())[1];
+                                        var originSide = (ProcedureOriginSideEnum)Enum.Parse(typeof(ProcedureOriginSideEnum), node.ExtraInfo.Split(";".ToCharArray())[1].Split("=".ToCharArray())[1]);
+                                        var ownerCode = node.ExtraInfo.Split(";".ToCharArray())[2].Split("=".ToCharArray())[1];
+                                        var viewerCode = node.ExtraInfo.Split(";".ToCharArray())[3].Split("=".ToCharArray())[1];
+                                        var ownerMarketCode = node.ExtraInfo.Split(";".ToCharArray())[4].Split("=".ToCharArray())[1];
 
                                         // check if exists
                                         var relatedPPIs = RelatedPPI.Repository.GetRelatedPPIByOwnePPIWithNolock(procedureIdentifier, ppiNumber, ownerCode);
@@ -263,456 +193,520 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                                             relatedPPI.PPI = ppiNumber;
                                             relatedPPI.OriginSide = originSide;
                                             relatedPPI.OwnerCompanyCode = ownerCode;
-                                            relatedPPI.OwnerUserCode = node.AuthorLoginName;
                                             relatedPPI.ProcedureProfileInstanceRelatedPPIsId = ppi.Id;
-                                            relatedPPI.LastAttachedMessage = node.AttachedMessage;
-                                            relatedPPI.Order = GetRelatedPPIArrivalOrder(ppi);
-                                            relatedPPI.LastAttachedMessage = node.AttachedMessage;
-                                            relatedPPI.PreviousState = relatedPPI.State;
-                                            relatedPPI.State = newState;
                                             relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
-                                            relatedPPI.DossierUniqueIdentifier = dossierUniqueIdentifier;
-                                            relatedPPI.LastUpdateEffectiveDate = node.EffectiveDate;
+                                            relatedPPI.LastViewerUserCode = viewerCode;
+                                            relatedPPI.LastViewerDate = node.EffectiveDate ?? DateTime.UtcNow;
+                                            relatedPPI.FirstViewerUserCode = viewerCode;
+                                            relatedPPI.FirstViewerDate = node.EffectiveDate ?? DateTime.UtcNow;
 
                                             relatedPPI.Persist();
                                         }
-
-                                    }
-                                }
-                            }
-                            break;
-
-                        case "REGISTER_TO_REPLY":
-                            {
-                                var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(currentBox.Address);
-                                var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier);
-                                if (ppi != null)
-                                {
-                                    keepEvent = false;
-
-                                    lock (relatedPPILock)
-                                    {
-                                        var ppiDetails = node.ExtraInfo.Split(";".ToCharArray());
-                                        var ppiNumber = ppiDetails[0].Split("=".ToCharArray())[1];
-                                        var originSide = (ProcedureOriginSideEnum)Enum.Parse(typeof(ProcedureOriginSideEnum), ppiDetails[1].Split("=".ToCharArray())[1]);
-                                        var ownerCode = ppiDetails[2].Split("=".ToCharArray())[1];
-                                        var ownerMarketCode = ppiDetails[3].Split("=".ToCharArray())[1];
-                                        var dossierUniqueIdentifier = ppiDetails[4].Split("=".ToCharArray())[1];
-                                        if (ppiDetails.Count() >= 6)
+                                        else
                                         {
-                                            keepEvent = bool.Parse(ppiDetails[5].Split("=".ToCharArray())[1]);
-                                        }
-
-                                        // An ExtraInfo PPI equal to the procedure's own identifier
-                                        // is not recorded as a related PPI.
-                                        if (!ppi.UniqueIdentifier.Equals(ppiNumber))
-                                        {
-                                            // check if exists
-                                            var relatedPPIs = RelatedPPI.Repository.GetRelatedPPIByOwnePPIWithNolock(procedureIdentifier, ppiNumber, ownerCode);
-
-                                            if (relatedPPIs == null || relatedPPIs.Count == 0)
-                                            {
-                                                // create
-
-                                                var relatedPPI = new RelatedPPI();
-                                                relatedPPI.PPI = ppiNumber;
-                                                relatedPPI.OriginSide = originSide;
-                                                relatedPPI.OwnerCompanyCode = ownerCode;
-                                                relatedPPI.ProcedureProfileInstanceRelatedPPIsId = ppi.Id;
-                                                relatedPPI.LastAttachedMessage = node.AttachedMessage;
-                                                relatedPPI.Order = GetRelatedPPIArrivalOrder(ppi); //So order is correctly managed when first view event arives before Ppi Creation Event
-                                                relatedPPI.LastAttachedMessage = node.AttachedMessage;
-                                                relatedPPI.PreviousState = relatedPPI.State;
-                                                relatedPPI.State = RelatedPPIStateEnum.DirectBidder;
-                                                relatedPPI.InterestInReplyingDate = node.EffectiveDate;
-                                                relatedPPI.ConfirmedInterestInReplying = true;
-                                                relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
-                                                relatedPPI.DossierUniqueIdentifier = dossierUniqueIdentifier;
-                                                relatedPPI.LastUpdateEffectiveDate = node.EffectiveDate;
-
-                                                relatedPPI.Persist();
-                                            }
-                                            else
-                                            {
-                                                foreach (var relatedPPI in relatedPPIs)
-                                                {
-                                                    relatedPPI.InterestInReplyingDate = node.EffectiveDate;
-                                                    relatedPPI.ConfirmedInterestInReplying = true;
-                                                    relatedPPI.State = RelatedPPIStateEnum.DirectBidder;
-                                                }
-
-                                                RelatedPPI.Repository.Save(relatedPPIs);
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                            break;
-
-                        case "INTERESTED":
-                            {
-                                var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(currentBox.Address);
-                                var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier);
-                                if (ppi != null)
-                                {
-                                    lock (relatedPPILock)
-                                    {
-                                        var ppiDetails = node.ExtraInfo.Split(";".ToCharArray());
-                                        var ppiNumber = ppiDetails[0].Split("=".ToCharArray())[1];
-                                        var originSide = (ProcedureOriginSideEnum)Enum.Parse(typeof(ProcedureOriginSideEnum), ppiDetails[1].Split("=".ToCharArray())[1]);
-                                        var ownerCode = ppiDetails[2].Split("=".ToCharArray())[1];
-                                        // Index 3 is skipped here; the owner market code and
-                                        // dossier identifier sit at positions 4 and 5.
-                                        var ownerMarketCode = ppiDetails[4].Split("=".ToCharArray())[1];
-                                        var dossierUniqueIdentifier = ppiDetails[5].Split("=".ToCharArray())[1];
-
-                                        if (!ppi.UniqueIdentifier.Equals(ppiNumber))
-                                        {
-                                            // check if exists
-                                            var relatedPPIs = RelatedPPI.Repository.GetRelatedPPIByOwnePPIWithNolock(procedureIdentifier, ppiNumber, ownerCode);
-
-                                            if (relatedPPIs == null || relatedPPIs.Count == 0)
-                                            {
-                                                // create
-                                                var relatedPPI = new RelatedPPI();
-                                                relatedPPI.PPI = ppiNumber;
-                                                relatedPPI.OriginSide = originSide;
-                                                relatedPPI.OwnerCompanyCode = ownerCode;
-                                                relatedPPI.ProcedureProfileInstanceRelatedPPIsId = ppi.Id;
-                                                relatedPPI.LastAttachedMessage = node.AttachedMessage;
-                                                relatedPPI.Order = GetRelatedPPIArrivalOrder(ppi); //So order is correctly managed when first view event arives before Ppi Creation Event
-                                                relatedPPI.LastAttachedMessage = node.AttachedMessage;
-                                                relatedPPI.PreviousState = relatedPPI.State;
-                                                relatedPPI.State = RelatedPPIStateEnum.DirectBidder;
-                                                relatedPPI.InterestedRegistryDate = node.EffectiveDate;
-                                                relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
-                                                relatedPPI.DossierUniqueIdentifier = dossierUniqueIdentifier;
-                                                relatedPPI.LastUpdateEffectiveDate = node.EffectiveDate;
-
-                                                relatedPPI.Persist();
-                                            }
-                                            else
-                                            {
-                                                foreach (var relatedPPI in relatedPPIs)
-                                                {
-                                                    relatedPPI.InterestedRegistryDate = node.EffectiveDate;
-                                                    relatedPPI.State = RelatedPPIStateEnum.DirectBidder;
-                                                }
-
-                                                RelatedPPI.Repository.Save(relatedPPIs);
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                            break;
-
-                        case "NOT_INTERESTED":
-                            {
-                                var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(currentBox.Address);
-                                var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier);
-                                if (ppi != null)
-                                {
-                                    lock (relatedPPILock)
-                                    {
-                                        var ppiDetails = node.ExtraInfo.Split(";".ToCharArray());
-                                        var ppiNumber = ppiDetails[0].Split("=".ToCharArray())[1];
-                                        var originSide = (ProcedureOriginSideEnum)Enum.Parse(typeof(ProcedureOriginSideEnum), ppiDetails[1].Split("=".ToCharArray())[1]);
-                                        var ownerCode = ppiDetails[2].Split("=".ToCharArray())[1];
-                                        var ownerMarketCode = ppiDetails[4].Split("=".ToCharArray())[1];
-                                        var dossierUniqueIdentifier = ppiDetails[5].Split("=".ToCharArray())[1];
-
-                                        if (!ppi.UniqueIdentifier.Equals(ppiNumber))
-                                        {
-                                            // check if exists
-                                            var relatedPPIs = RelatedPPI.Repository.GetRelatedPPIByOwnePPIWithNolock(procedureIdentifier, ppiNumber, ownerCode);
-
-                                            if (relatedPPIs == null || relatedPPIs.Count == 0)
-                                            {
-                                                // create
-
-                                                var relatedPPI = new RelatedPPI();
-                                                relatedPPI.PPI = ppiNumber;
-                                                relatedPPI.OriginSide = originSide;
-                                                relatedPPI.OwnerCompanyCode = ownerCode;
-                                                relatedPPI.ProcedureProfileInstanceRelatedPPIsId = ppi.Id;
-                                                relatedPPI.LastAttachedMessage = node.AttachedMessage;
-                                                relatedPPI.Order = GetRelatedPPIArrivalOrder(ppi); //So order is correctly managed when first view event arives before Ppi Creation Event
-                                                relatedPPI.LastAttachedMessage = node.AttachedMessage;
-                                                relatedPPI.PreviousState = relatedPPI.State;
-                                                relatedPPI.State = RelatedPPIStateEnum.NotInterested;
-                                                relatedPPI.InterestedRegistryDate = null;
-                                                relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
-                                                relatedPPI.DossierUniqueIdentifier = dossierUniqueIdentifier;
-                                                relatedPPI.LastUpdateEffectiveDate = node.EffectiveDate;
-
-                                                relatedPPI.Persist();
-                                            }
-                                            else
-                                            {
-                                                foreach (var relatedPPI in relatedPPIs)
-                                                {
-                                                    relatedPPI.InterestedRegistryDate = null;
-                                                    relatedPPI.State = RelatedPPIStateEnum.NotInterested;
-                                                }
-
-                                                RelatedPPI.Repository.Save(relatedPPIs);
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                            break;
-
-                        case "PPI_UPDATED":
-                            {
-                                var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(currentBox.Address);
-                                var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier);
-                                if (ppi != null)
-                                {
-                                    lock (relatedPPILock)
-                                    {
-                                        var ppiDetails = node.ExtraInfo.Split(";".ToCharArray());
-                                        var ppiNumber = ppiDetails[0].Split("=".ToCharArray())[1];
-                                        var originSide = (ProcedureOriginSideEnum)Enum.Parse(typeof(ProcedureOriginSideEnum), ppiDetails[1].Split("=".ToCharArray())[1]);
-                                        var ownerCode = ppiDetails[2].Split("=".ToCharArray())[1];
-                                        var newState = (RelatedPPIStateEnum)Enum.Parse(typeof(RelatedPPIStateEnum), ppiDetails[3].Split("=".ToCharArray())[1]);
-                                        var ownerMarketCode = ppiDetails[4].Split("=".ToCharArray())[1];
-                                        var dossierUniqueIdentifier = ppiDetails[5].Split("=".ToCharArray())[1];
-                                        var firstViewerUserCode = string.Empty;
-
-                                        if (ppiDetails.Count() >= 7)
-                                        {
-                                            // The optional seventh field is inverted into the
-                                            // event's own HideFromWall. It does not touch the
-                                            // local keep flag.
-                                            node.HideFromWall = !bool.Parse(ppiDetails[6].Split("=".ToCharArray())[1]);
-                                        }
-
-                                        if (ppiDetails.Count() >= 8)
-                                        {
-                                            firstViewerUserCode = ppiDetails[7].Split("=".ToCharArray())[1];
-                                        }
-
-                                        var relatedPPIs = RelatedPPI.Repository.GetRelatedPPIByOwnePPIWithNolock(procedureIdentifier, ppiNumber, ownerCode);
-                                        if (relatedPPIs != null && relatedPPIs.Count > 0)
-                                        {
+                                            // update
                                             foreach (var relatedPPI in relatedPPIs)
                                             {
-                                                relatedPPI.PPI = ppiNumber;
-                                                relatedPPI.OriginSide = originSide;
-                                                relatedPPI.OwnerCompanyCode = ownerCode;
-                                                relatedPPI.ProcedureProfileInstanceRelatedPPIsId = ppi.Id;
-                                                relatedPPI.LastAttachedMessage = node.AttachedMessage;
-
-                                                // The state changes only when this event is newer
-                                                // than the last stored update, so late events cannot
-                                                // roll the state back. A null event date compares as
-                                                // greater, so it never replaces an existing state.
-                                                if (relatedPPI.LastUpdateEffectiveDate == null || relatedPPI.LastUpdateEffectiveDate.Value.CompareTo(node.EffectiveDate) < 0)
+                                                if (relatedPPI.FirstViewerDate == null)
                                                 {
-                                                    relatedPPI.PreviousState = relatedPPI.State;
-                                                    relatedPPI.State = newState;
-                                                    relatedPPI.LastUpdateEffectiveDate = node.EffectiveDate;
+                                                    relatedPPI.FirstViewerDate = node.EffectiveDate ?? DateTime.UtcNow;
+                                                    relatedPPI.FirstViewerUserCode = viewerCode;
                                                 }
 
-                                                // The first viewer is replaced only when none exists
-                                                // or this dated event predates the stored one. This keeps
-                                                // the earliest view.
-                                                if (relatedPPI.FirstViewerDate == null || (node.EffectiveDate != null && relatedPPI.FirstViewerDate.Value.CompareTo(node.EffectiveDate) > 0))
-                                                {
-                                                    relatedPPI.FirstViewerUserCode = firstViewerUserCode; // Only update if first viewer is empty or more recent than the new one, because this is an event from the past
-                                                    relatedPPI.FirstViewerDate = node.EffectiveDate;
-                                                }
-                                                relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
-                                                relatedPPI.DossierUniqueIdentifier = dossierUniqueIdentifier;
+                                                relatedPPI.LastViewerUserCode = viewerCode;
+
+                                                relatedPPI.LastViewerDate = node.EffectiveDate ?? DateTime.UtcNow;
+
                                                 relatedPPI.Persist();
                                             }
                                         }
-                                        else // If there is no  related PPI for this PPI, we need to create it with basic information of the Event
+                                    }
+                                }
+                            }
+                        }
+                        break;
+
+                    case "PPI_CREATED":
+                        {
+                            var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(currentBox.Address);
+                            var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier);
+                            if (ppi != null)
+                            {
+                                keepEvent = false;
+
+                                lock (relatedPPILock)
+                                {
+                                    var ppiDetails = node.ExtraInfo.Split(";".ToCharArray());
+                                    var ppiNumber = ppiDetails[0].Split("=".ToCharArray())[1];
+                                    var originSide = (ProcedureOriginSideEnum)Enum.Parse(typeof(ProcedureOriginSideEnum), ppiDetails[1].Split("=".ToCharArray())[1]);
+                                    var ownerCode = ppiDetails[2].Split("=".ToCharArray())[1];
+                                    var newState = (RelatedPPIStateEnum)Enum.Parse(typeof(RelatedPPIStateEnum), ppiDetails[3].Split("=".ToCharArray())[1]);
+                                    var ownerMarketCode = ppiDetails[4].Split("=".ToCharArray())[1];
+                                    var dossierUniqueIdentifier = ppiDetails[5].Split("=".ToCharArray())[1];
+                                    if (ppiDetails.Count() >= 7)
+                                    {
+                                        // The optional seventh field overrides whether the
+                                        // event is saved; "true" keeps it.
+                                        keepEvent = bool.Parse(ppiDetails[6].Split("=".ToCharArray())[1]);
+                                    }
+
+                                    // check if exists
+                                    var relatedPPIs = RelatedPPI.Repository.GetRelatedPPIByOwnePPIWithNolock(procedureIdentifier, ppiNumber, ownerCode);
+
+                                    if (relatedPPIs == null || relatedPPIs.Count == 0)
+                                    {
+                                        // create
+
+                                        var relatedPPI = new RelatedPPI();
+                                        relatedPPI.PPI = ppiNumber;
+                                        relatedPPI.OriginSide = originSide;
+                                        relatedPPI.OwnerCompanyCode = ownerCode;
+                                        relatedPPI.OwnerUserCode = node.AuthorLoginName;
+                                        relatedPPI.ProcedureProfileInstanceRelatedPPIsId = ppi.Id;
+                                        relatedPPI.LastAttachedMessage = node.AttachedMessage;
+                                        relatedPPI.Order = GetRelatedPPIArrivalOrder(ppi);
+                                        relatedPPI.LastAttachedMessage = node.AttachedMessage;
+                                        relatedPPI.PreviousState = relatedPPI.State;
+                                        relatedPPI.State = newState;
+                                        relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
+                                        relatedPPI.DossierUniqueIdentifier = dossierUniqueIdentifier;
+                                        relatedPPI.LastUpdateEffectiveDate = node.EffectiveDate;
+
+                                        relatedPPI.Persist();
+                                    }
+
+                                }
+                            }
+                        }
+                        break;
+
+                    case "REGISTER_TO_REPLY":
+                        {
+                            var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(currentBox.Address);
+                            var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier);
+                            if (ppi != null)
+                            {
+                                keepEvent = false;
+
+                                lock (relatedPPILock)
+                                {
+                                    var ppiDetails = node.ExtraInfo.Split(";".ToCharArray());
+                                    var ppiNumber = ppiDetails[0].Split("=".ToCharArray())[1];
+                                    var originSide = (ProcedureOriginSideEnum)Enum.Parse(typeof(ProcedureOriginSideEnum), ppiDetails[1].Split("=".ToCharArray())[1]);
+                                    var ownerCode = ppiDetails[2].Split("=".ToCharArray())[1];
+                                    var ownerMarketCode = ppiDetails[3].Split("=".ToCharArray())[1];
+                                    var dossierUniqueIdentifier = ppiDetails[4].Split("=".ToCharArray())[1];
+                                    if (ppiDetails.Count() >= 6)
+                                    {
+                                        keepEvent = bool.Parse(ppiDetails[5].Split("=".ToCharArray())[1]);
+                                    }
+
+                                    // An ExtraInfo PPI equal to the procedure's own identifier
+                                    // is not recorded as a related PPI.
+                                    if (!ppi.UniqueIdentifier.Equals(ppiNumber))
+                                    {
+                                        // check if exists
+                                        var relatedPPIs = RelatedPPI.Repository.GetRelatedPPIByOwnePPIWithNolock(procedureIdentifier, ppiNumber, ownerCode);
+
+                                        if (relatedPPIs == null || relatedPPIs.Count == 0)
                                         {
+                                            // create
 
                                             var relatedPPI = new RelatedPPI();
                                             relatedPPI.PPI = ppiNumber;
                                             relatedPPI.OriginSide = originSide;
                                             relatedPPI.OwnerCompanyCode = ownerCode;
-                                            relatedPPI.OwnerUserCode = node.AuthorLoginName;
                                             relatedPPI.ProcedureProfileInstanceRelatedPPIsId = ppi.Id;
                                             relatedPPI.LastAttachedMessage = node.AttachedMessage;
-                                            relatedPPI.Order = GetRelatedPPIArrivalOrder(ppi);
+                                            relatedPPI.Order = GetRelatedPPIArrivalOrder(ppi); //So order is correctly managed when first view event arives before Ppi Creation Event
                                             relatedPPI.LastAttachedMessage = node.AttachedMessage;
                                             relatedPPI.PreviousState = relatedPPI.State;
-                                            relatedPPI.State = newState;
+                                            relatedPPI.State = RelatedPPIStateEnum.DirectBidder;
+                                            relatedPPI.InterestInReplyingDate = node.EffectiveDate;
+                                            relatedPPI.ConfirmedInterestInReplying = true;
                                             relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
                                             relatedPPI.DossierUniqueIdentifier = dossierUniqueIdentifier;
                                             relatedPPI.LastUpdateEffectiveDate = node.EffectiveDate;
-                                            relatedPPI.FirstViewerDate = node.EffectiveDate ?? DateTime.UtcNow;
-                                            relatedPPI.FirstViewerUserCode = firstViewerUserCode;
 
+                                            relatedPPI.Persist();
+                                        }
+                                        else
+                                        {
+                                            foreach (var relatedPPI in relatedPPIs)
+                                            {
+                                                relatedPPI.InterestInReplyingDate = node.EffectiveDate;
+                                                relatedPPI.ConfirmedInterestInReplying = true;
+                                                relatedPPI.State = RelatedPPIStateEnum.DirectBidder;
+                                            }
+
+                                            RelatedPPI.Repository.Save(relatedPPIs);
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                        break;
+
+                    case "INTERESTED":
+                        {
+                            var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(currentBox.Address);
+                            var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier);
+                            if (ppi != null)
+                            {
+                                lock (relatedPPILock)
+                                {
+                                    var ppiDetails = node.ExtraInfo.Split(";".ToCharArray());
+                                    var ppiNumber = ppiDetails[0].Split("=".ToCharArray())[1];
+                                    var originSide = (ProcedureOriginSideEnum)Enum.Parse(typeof(ProcedureOriginSideEnum), ppiDetails[1].Split("=".ToCharArray())[1]);
+                                    var ownerCode = ppiDetails[2].Split("=".ToCharArray())[1];
+                                    // Index 3 is skipped here; the owner market code and
+                                    // dossier identifier sit at positions 4 and 5.
+                                    var ownerMarketCode = ppiDetails[4].Split("=".ToCharArray())[1];
+                                    var dossierUniqueIdentifier = ppiDetails[5].Split("=".ToCharArray())[1];
+
+                                    if (!ppi.UniqueIdentifier.Equals(ppiNumber))
+                                    {
+                                        // check if exists
+                                        var relatedPPIs = RelatedPPI.Repository.GetRelatedPPIByOwnePPIWithNolock(procedureIdentifier, ppiNumber, ownerCode);
+
+                                        if (relatedPPIs == null || relatedPPIs.Count == 0)
+                                        {
+                                            // create
+                                            var relatedPPI = new RelatedPPI();
+                                            relatedPPI.PPI = ppiNumber;
+                                            relatedPPI.OriginSide = originSide;
+                                            relatedPPI.OwnerCompanyCode = ownerCode;
+                                            relatedPPI.ProcedureProfileInstanceRelatedPPIsId = ppi.Id;
+                                            relatedPPI.LastAttachedMessage = node.AttachedMessage;
+                                            relatedPPI.Order = GetRelatedPPIArrivalOrder(ppi); //So order is correctly managed when first view event arives before Ppi Creation Event
+                                            relatedPPI.LastAttachedMessage = node.AttachedMessage;
+                                            relatedPPI.PreviousState = relatedPPI.State;
+                                            relatedPPI.State = RelatedPPIStateEnum.DirectBidder;
+                                            relatedPPI.InterestedRegistryDate = node.EffectiveDate;
+                                            relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
+                                            relatedPPI.DossierUniqueIdentifier = dossierUniqueIdentifier;
+                                            relatedPPI.LastUpdateEffectiveDate = node.EffectiveDate;
+
+                                            relatedPPI.Persist();
+                                        }
+                                        else
+                                        {
+                                            foreach (var relatedPPI in relatedPPIs)
+                                            {
+                                                relatedPPI.InterestedRegistryDate = node.EffectiveDate;
+                                                relatedPPI.State = RelatedPPIStateEnum.DirectBidder;
+                                            }
+
+                                            RelatedPPI.Repository.Save(relatedPPIs);
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                        break;
+
+                    case "NOT_INTERESTED":
+                        {
+                            var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(currentBox.Address);
+                            var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier);
+                            if (ppi != null)
+                            {
+                                lock (relatedPPILock)
+                                {
+                                    var ppiDetails = node.ExtraInfo.Split(";".ToCharArray());
+                                    var ppiNumber = ppiDetails[0].Split("=".ToCharArray())[1];
+                                    var originSide = (ProcedureOriginSideEnum)Enum.Parse(typeof(ProcedureOriginSideEnum), ppiDetails[1].Split("=".ToCharArray())[1]);
+                                    var ownerCode = ppiDetails[2].Split("=".ToCharArray())[1];
+                                    var ownerMarketCode = ppiDetails[4].Split("=".ToCharArray())[1];
+                                    var dossierUniqueIdentifier = ppiDetails[5].Split("=".ToCharArray())[1];
+
+                                    if (!ppi.UniqueIdentifier.Equals(ppiNumber))
+                                    {
+                                        // check if exists
+                                        var relatedPPIs = RelatedPPI.Repository.GetRelatedPPIByOwnePPIWithNolock(procedureIdentifier, ppiNumber, ownerCode);
+
+                                        if (relatedPPIs == null || relatedPPIs.Count == 0)
+                                        {
+                                            // create
+
+                                            var relatedPPI = new RelatedPPI();
+                                            relatedPPI.PPI = ppiNumber;
+                                            relatedPPI.OriginSide = originSide;
+                                            relatedPPI.OwnerCompanyCode = ownerCode;
+                                            relatedPPI.ProcedureProfileInstanceRelatedPPIsId = ppi.Id;
+                                            relatedPPI.LastAttachedMessage = node.AttachedMessage;
+                                            relatedPPI.Order = GetRelatedPPIArrivalOrder(ppi); //So order is correctly managed when first view event arives before Ppi Creation Event
+                                            relatedPPI.LastAttachedMessage = node.AttachedMessage;
+                                            relatedPPI.PreviousState = relatedPPI.State;
+                                            relatedPPI.State = RelatedPPIStateEnum.NotInterested;
+                                            relatedPPI.InterestedRegistryDate = null;
+                                            relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
+                                            relatedPPI.DossierUniqueIdentifier = dossierUniqueIdentifier;
+                                            relatedPPI.LastUpdateEffectiveDate = node.EffectiveDate;
+
+                                            relatedPPI.Persist();
+                                        }
+                                        else
+                                        {
+                                            foreach (var relatedPPI in relatedPPIs)
+                                            {
+                                                relatedPPI.InterestedRegistryDate = null;
+                                                relatedPPI.State = RelatedPPIStateEnum.NotInterested;
+                                            }
+
+                                            RelatedPPI.Repository.Save(relatedPPIs);
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                        break;
+
+                    case "PPI_UPDATED":
+                        {
+                            var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(currentBox.Address);
+                            var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier);
+                            if (ppi != null)
+                            {
+                                lock (relatedPPILock)
+                                {
+                                    var ppiDetails = node.ExtraInfo.Split(";".ToCharArray());
+                                    var ppiNumber = ppiDetails[0].Split("=".ToCharArray())[1];
+                                    var originSide = (ProcedureOriginSideEnum)Enum.Parse(typeof(ProcedureOriginSideEnum), ppiDetails[1].Split("=".ToCharArray())[1]);
+                                    var ownerCode = ppiDetails[2].Split("=".ToCharArray())[1];
+                                    var newState = (RelatedPPIStateEnum)Enum.Parse(typeof(RelatedPPIStateEnum), ppiDetails[3].Split("=".ToCharArray())[1]);
+                                    var ownerMarketCode = ppiDetails[4].Split("=".ToCharArray())[1];
+                                    var dossierUniqueIdentifier = ppiDetails[5].Split("=".ToCharArray())[1];
+                                    var firstViewerUserCode = string.Empty;
+
+                                    if (ppiDetails.Count() >= 7)
+                                    {
+                                        // The optional seventh field is inverted into the
+                                        // event's own HideFromWall. It does not touch the
+                                        // local keep flag.
+                                        node.HideFromWall = !bool.Parse(ppiDetails[6].Split("=".ToCharArray())[1]);
+                                    }
+
+                                    if (ppiDetails.Count() >= 8)
+                                    {
+                                        firstViewerUserCode = ppiDetails[7].Split("=".ToCharArray())[1];
+                                    }
+
+                                    var relatedPPIs = RelatedPPI.Repository.GetRelatedPPIByOwnePPIWithNolock(procedureIdentifier, ppiNumber, ownerCode);
+                                    if (relatedPPIs != null && relatedPPIs.Count > 0)
+                                    {
+                                        foreach (var relatedPPI in relatedPPIs)
+                                        {
+                                            relatedPPI.PPI = ppiNumber;
+                                            relatedPPI.OriginSide = originSide;
+                                            relatedPPI.OwnerCompanyCode = ownerCode;
+                                            relatedPPI.ProcedureProfileInstanceRelatedPPIsId = ppi.Id;
+                                            relatedPPI.LastAttachedMessage = node.AttachedMessage;
+
+                                            // The state changes only when this event is newer
+                                            // than the last stored update, so late events cannot
+                                            // roll the state back. A null event date compares as
+                                            // greater, so it never replaces an existing state.
+                                            if (relatedPPI.LastUpdateEffectiveDate == null || relatedPPI.LastUpdateEffectiveDate.Value.CompareTo(node.EffectiveDate) < 0)
+                                            {
+                                                relatedPPI.PreviousState = relatedPPI.State;
+                                                relatedPPI.State = newState;
+                                                relatedPPI.LastUpdateEffectiveDate = node.EffectiveDate;
+                                            }
+
+                                            // The first viewer is replaced only when none exists
+                                            // or this dated event predates the stored one. This keeps
+                                            // the earliest view.
+                                            if (relatedPPI.FirstViewerDate == null || (node.EffectiveDate != null && relatedPPI.FirstViewerDate.Value.CompareTo(node.EffectiveDate) > 0))
+                                            {
+                                                relatedPPI.FirstViewerUserCode = firstViewerUserCode; // Only update if first viewer is empty or more recent than the new one, because this is an event from the past
+                                                relatedPPI.FirstViewerDate = node.EffectiveDate;
+                                            }
+                                            relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
+                                            relatedPPI.DossierUniqueIdentifier = dossierUniqueIdentifier;
+                                            relatedPPI.Persist();
+                                        }
+                                    }
+                                    else // If there is no  related PPI for this PPI, we need to create it with basic information of the Event
+                                    {
+
+                                        var relatedPPI = new RelatedPPI();
+                                        relatedPPI.PPI = ppiNumber;
+                                        relatedPPI.OriginSide = originSide;
+                                        relatedPPI.OwnerCompanyCode = ownerCode;
+                                        relatedPPI.OwnerUserCode = node.AuthorLoginName;
+                                        relatedPPI.ProcedureProfileInstanceRelatedPPIsId = ppi.Id;
+                                        relatedPPI.LastAttachedMessage = node.AttachedMessage;
+                                        relatedPPI.Order = GetRelatedPPIArrivalOrder(ppi);
+                                        relatedPPI.LastAttachedMessage = node.AttachedMessage;
+                                        relatedPPI.PreviousState = relatedPPI.State;
+                                        relatedPPI.State = newState;
+                                        relatedPPI.OwnerMarketplaceCode = ownerMarketCode;
+                                        relatedPPI.DossierUniqueIdentifier = dossierUniqueIdentifier;
+                                        relatedPPI.LastUpdateEffectiveDate = node.EffectiveDate;
+                                        relatedPPI.FirstViewerDate = node.EffectiveDate ?? DateTime.UtcNow;
+                                        relatedPPI.FirstViewerUserCode = firstViewerUserCode;
+
+                                        relatedPPI.Persist();
+                                    }
+                                }
+                            }
+                        }
+                        break;
+
+                    case "OPPORTUNITY_REPLYINGAUTHORITY_CHANGED":
+                        {
+                            var ppiDetails = node.ExtraInfo.Split(";".ToCharArray());
+                            var previousBuyerCompanyCode = ppiDetails[0].Split("=".ToCharArray())[1];
+                            var newBuyerCompanyCode = ppiDetails[1].Split("=".ToCharArray())[1];
+
+                            var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(currentBox.Address);
+                            var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier);
+
+                            if (ppi != null)
+                            {
+                                lock (relatedPPILock)
+                                {
+                                    // check if exists
+                                    var relatedPPIs = RelatedPPI.Repository.GetRelatedPPIByOwnePPIWithNolock(procedureIdentifier, null, previousBuyerCompanyCode);
+
+                                    if (relatedPPIs != null && relatedPPIs.Count > 0)
+                                    {
+                                        foreach (var relatedPPI in relatedPPIs)
+                                        {
+                                            relatedPPI.OwnerCompanyCode = newBuyerCompanyCode;
                                             relatedPPI.Persist();
                                         }
                                     }
                                 }
                             }
-                            break;
-
-                        case "OPPORTUNITY_REPLYINGAUTHORITY_CHANGED":
-                            {
-                                var ppiDetails = node.ExtraInfo.Split(";".ToCharArray());
-                                var previousBuyerCompanyCode = ppiDetails[0].Split("=".ToCharArray())[1];
-                                var newBuyerCompanyCode = ppiDetails[1].Split("=".ToCharArray())[1];
-
-                                var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(currentBox.Address);
-                                var ppi = ProcedureProfileInstance.Repository.GetProcedureProfileInstanceByUniqueIdentifier(procedureIdentifier);
-
-                                if (ppi != null)
-                                {
-                                    lock (relatedPPILock)
-                                    {
-                                        // check if exists
-                                        var relatedPPIs = RelatedPPI.Repository.GetRelatedPPIByOwnePPIWithNolock(procedureIdentifier, null, previousBuyerCompanyCode);
-
-                                        if (relatedPPIs != null && relatedPPIs.Count > 0)
-                                        {
-                                            foreach (var relatedPPI in relatedPPIs)
-                                            {
-                                                relatedPPI.OwnerCompanyCode = newBuyerCompanyCode;
-                                                relatedPPI.Persist();
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                            break;
-
-                        case "REPLY_STATE_CHANGE":
-                            {
-                                // A reply-state change cannot be stored without the reply
-                                // identifier it belongs to.
-                                if (string.IsNullOrEmpty(node.SourceIdentifier))
-                                {
-                                    throw new ArgumentNullException("SourceIdentifier");
-                                }
-
-                                var extraInfo = node.ExtraInfo.Split(";".ToCharArray());
-                                var state = extraInfo[0].Split("=".ToCharArray());
-                                var lote = extraInfo[1].Split("=".ToCharArray());
-                                var envelope = extraInfo[2].Split("=".ToCharArray());
-
-                                var buyerStateRec = new TotalFeedbackInfo();
-                                buyerStateRec.ReplyIdentifier = node.SourceIdentifier;
-                                buyerStateRec.EffectiveDate = node.EffectiveDate ?? DateTime.Now;
-                                buyerStateRec.BuyerState = (BuyerStateEnum)Enum.Parse(typeof(BuyerStateEnum), state[1]);
-                                if (String.IsNullOrWhiteSpace(lote[1]))
-                                {
-                                    buyerStateRec.LotIdentifier = null;
-                                }
-                                else
-                                {
-                                    buyerStateRec.LotIdentifier = lote[1];
-                                }
-
-                                if (string.IsNullOrWhiteSpace(envelope[1]))
-                                {
-                                    buyerStateRec.EnvelopeName = null;
-                                }
-                                else
-                                {
-                                    buyerStateRec.EnvelopeName = envelope[1];
-                                }
-
-                                // States with no mapping return -1. In that case the record's
-                                // weight is left at its default instead of being set.
-                                var buyerStateWeight = GetTotalFeedbackInfoStateWeight(buyerStateRec.BuyerState);
-
-                                if (buyerStateWeight != -1)
-                                {
-                                    buyerStateRec.BuyerStateWeight = buyerStateWeight;
-                                }
-
-                                buyerStateRec.Persist();
-
-                                // Calculate highest buyer state for procedure reply layer
-                                var applicationInfo = new Fenlalio.CommonLibrary.BusinessTransactions.ApplicationInfo()
-                                {
-                                    ClientApplicationName = CommonSettings.ApplicationName,
-                                    ClientApplicationDateTime = DateTime.UtcNow
-                                };
-
-                                using (var bt = new CalculateProcedureReplyBuyerStateWithTotalFeedbackInfoBusinessTransaction(
-                                    applicationInfo,
-                                    new Fenlalio.CommonLibrary.BusinessTransactions.SessionInfo()
-                                    {
-                                        ResponsibleUser = CommonSettings.SystemUserCode,
-                                        LoggedCompanyCode = item.CompanyCode
-                                    },
-                                    new Fenlalio.CommonLibrary.BusinessTransactions.ProcessInfo()))
-                                {
-                                    bt.Input = new CalculateProcedureReplyBuyerStateWithTotalFeedbackInfoBusinessTransactionInput();
-                                    bt.Input.ProcedureReplyUID = buyerStateRec.ReplyIdentifier;
-                                    bt.Execute();
-
-                                    // The transaction can only make a hidden event visible, never
-                                    // hide a visible one.
-                                    if (bt.Output != null &&
-                                        !bt.Output.HideFromWall &&
-                                        node.HideFromWall == true)
-                                    {
-                                        node.HideFromWall = bt.Output.HideFromWall;
-                                    }
-                                }
-
-                                // The feedback record is attached to the event after it has been
-                                // persisted on its own.
-                                node.TotalFeedbackInfo.Add(buyerStateRec);
-                            }
-                            break;
-
-                        default:
-                            // just let it save
-                            break;
-                    }
-
-                    if (keepEvent)
-                    {
-                        // Defensive code - so everybody can access their procedure event box
-                        if (EventBoxHelper.IsProcedureEventBoxAddress(node.BusinessEventBoxEvents.Address))
-                        {
-                            string marketCodeFromCurrentBox = EventBoxHelper.GetMarketPlacesCodeFromProcedureAddress(node.BusinessEventBoxEvents.Address);
-                            // The marketplace code is the part of SourceIdentifier before the
-                            // first '.'. For example, "MK.123" gives "MK". It must match the
-                            // procedure box's marketplace, or the whole item fails.
-                            string marketCodeFromSourceIdentifier = node.SourceIdentifier.Split(".".ToCharArray())[0];
-
-                            if (marketCodeFromSourceIdentifier != marketCodeFromCurrentBox)
-                            {
-                                throw new Exception("Trying to raise event named " + (node.LabelTranslatorKey != null ? node.LabelTranslatorKey : node.Label) + ", SourceIdentifier '" + node.SourceIdentifier + "' to event box '" + node.BusinessEventBoxEvents.Address + "'! Events and event boxes should belong to the same marketplace!");
-                            }
                         }
+                        break;
 
-                        events.Add(node);
-                    }
+                    case "REPLY_STATE_CHANGE":
+                        {
+                            // A reply-state change cannot be stored without the reply
+                            // identifier it belongs to.
+                            if (string.IsNullOrEmpty(node.SourceIdentifier))
+                            {
+                                throw new ArgumentNullException("SourceIdentifier");
+                            }
+
+                            var extraInfo = node.ExtraInfo.Split(";".ToCharArray());
+                            var state = extraInfo[0].Split("=".ToCharArray());
+                            var lote = extraInfo[1].Split("=".ToCharArray());
+                            var envelope = extraInfo[2].Split("=".ToCharArray());
+
+                            var buyerStateRec = new TotalFeedbackInfo();
+                            buyerStateRec.ReplyIdentifier = node.SourceIdentifier;
+                            buyerStateRec.EffectiveDate = node.EffectiveDate ?? DateTime.Now;
+                            buyerStateRec.BuyerState = (BuyerStateEnum)Enum.Parse(typeof(BuyerStateEnum), state[1]);
+                            if (String.IsNullOrWhiteSpace(lote[1]))
+                            {
+                                buyerStateRec.LotIdentifier = null;
+                            }
+                            else
+                            {
+                                buyerStateRec.LotIdentifier = lote[1];
+                            }
+
+                            if (string.IsNullOrWhiteSpace(envelope[1]))
+                            {
+                                buyerStateRec.EnvelopeName = null;
+                            }
+                            else
+                            {
+                                buyerStateRec.EnvelopeName = envelope[1];
+                            }
+
+                            // States with no mapping return -1. In that case the record's
+                            // weight is left at its default instead of being set.
+                            var buyerStateWeight = GetTotalFeedbackInfoStateWeight(buyerStateRec.BuyerState);
+
+                            if (buyerStateWeight != -1)
+                            {
+                                buyerStateRec.BuyerStateWeight = buyerStateWeight;
+                            }
+
+                            buyerStateRec.Persist();
+
+                            // Calculate highest buyer state for procedure reply layer
+                            var applicationInfo = new Fenlalio.CommonLibrary.BusinessTransactions.ApplicationInfo()
+                            {
+                                ClientApplicationName = CommonSettings.ApplicationName,
+                                ClientApplicationDateTime = DateTime.UtcNow
+                            };
+
+                            using (var bt = new CalculateProcedureReplyBuyerStateWithTotalFeedbackInfoBusinessTransaction(
+                                applicationInfo,
+                                new Fenlalio.CommonLibrary.BusinessTransactions.SessionInfo()
+                                {
+                                    ResponsibleUser = CommonSettings.SystemUserCode,
+                                    LoggedCompanyCode = item.CompanyCode
+                                },
+                                new Fenlalio.CommonLibrary.BusinessTransactions.ProcessInfo()))
+                            {
+                                bt.Input = new CalculateProcedureReplyBuyerStateWithTotalFeedbackInfoBusinessTransactionInput();
+                                bt.Input.ProcedureReplyUID = buyerStateRec.ReplyIdentifier;
+                                bt.Execute();
+
+                                // The transaction can only make a hidden event visible, never
+                                // hide a visible one.
+                                if (bt.Output != null &&
+                                    !bt.Output.HideFromWall &&
+                                    node.HideFromWall == true)
+                                {
+                                    node.HideFromWall = bt.Output.HideFromWall;
+                                }
+                            }
+
+                            // The feedback record is attached to the event after it has been
+                            // persisted on its own.
+                            node.TotalFeedbackInfo.Add(buyerStateRec);
+                        }
+                        break;
+
+                    default:
+                        // just let it save
+                        break;
                 }
 
-                // Register new events
-                if (events.Count > 0)
+                if (keepEvent)
                 {
-                    // Event saves are serialized within this process.
-                    lock (businessEventLock)
+                    // Defensive code - so everybody can access their procedure event box
+                    if (EventBoxHelper.IsProcedureEventBoxAddress(node.BusinessEventBoxEvents.Address))
                     {
-                        BusinessEvent.Repository.Save(events);
+                        string marketCodeFromCurrentBox = EventBoxHelper.GetMarketPlacesCodeFromProcedureAddress(node.BusinessEventBoxEvents.Address);
+                        // The marketplace code is the part of SourceIdentifier before the
+                        // first '.'. For example, "MK.123" gives "MK". It must match the
+                        // procedure box's marketplace, or the whole item fails.
+                        string marketCodeFromSourceIdentifier = node.SourceIdentifier.Split(".".ToCharArray())[0];
+
+                        if (marketCodeFromSourceIdentifier != marketCodeFromCurrentBox)
+                        {
+                            throw new Exception("Trying to raise event named " + (node.LabelTranslatorKey != null ? node.LabelTranslatorKey : node.Label) + ", SourceIdentifier '" + node.SourceIdentifier + "' to event box '" + node.BusinessEventBoxEvents.Address + "'! Events and event boxes should belong to the same marketplace!");
+                        }
                     }
+
+                    events.Add(node);
                 }
-
-                // Alerts are worked out only for events that were kept and saved.
-                ProcessAlerts(events, eventBoxes);
-
-                // Guess all went well!
-                return AddSuccessToProcessReportList(targetRecipients);
             }
-            finally
+
+            // Register new events
+            if (events.Count > 0)
             {
+                // Event saves are serialized within this process.
+                lock (businessEventLock)
+                {
+                    BusinessEvent.Repository.Save(events);
+                }
             }
+
+            // Alerts are worked out only for events that were kept and saved.
+            ProcessAlerts(events, eventBoxes);
+
+            // Guess all went well!
+            return AddSuccessToProcessReportList(targetRecipients);
         }
         
         /// <summary>
