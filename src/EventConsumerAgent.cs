@@ -39,13 +39,13 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
             var ev = BaseEntityDeserializer.DeserializeFromXml<NextWay.CommonBusiness.Entities.Events.BusinessEvent>(item.ContentData);
 
             // get all event boxes from all cas
-            var adds = targetRecipients.Select(rec => rec.Fields.First(fld => fld.Name == AddressFieldNameEnum.Address).Value);
+            var addresses = targetRecipients.Select(rec => rec.Fields.First(fld => fld.Name == AddressFieldNameEnum.Address).Value);
 
             // Get any existing event boxes
-            var eventBoxes = EventBoxHelper.GetEventBoxessFromAddresses(adds, false).ToList();
+            var eventBoxes = EventBoxHelper.GetEventBoxessFromAddresses(addresses, false).ToList();
 
-            // would get the adds that are not registered as boxes
-            var nonExistantEventBoxes = adds.Except(eventBoxes.Select(b => b.Address));
+            // would get the addresses that are not registered as boxes
+            var nonExistantEventBoxes = addresses.Except(eventBoxes.Select(b => b.Address));
 
             IEventBoxCreatorPlugin eventBoxCreatorPlugin = null;
 
@@ -58,8 +58,8 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                     // have created some of them since the first check. Without the re-check,
                     // boxes could be created twice. The lock is static, so it serializes only
                     // within this process.
-                    eventBoxes = EventBoxHelper.GetEventBoxessFromAddresses(adds, false).ToList();
-                    nonExistantEventBoxes = adds.Except(eventBoxes.Select(b => b.Address));
+                    eventBoxes = EventBoxHelper.GetEventBoxessFromAddresses(addresses, false).ToList();
+                    nonExistantEventBoxes = addresses.Except(eventBoxes.Select(b => b.Address));
 
                     if (nonExistantEventBoxes.Count() > 0)
                     {
@@ -800,11 +800,11 @@ namespace Fenlalio.Communication.Library.EventConsumerAgent
                 // Subscriptions are keyed by procedure, so events in other boxes raise no alerts.
                 if (EventBoxHelper.IsProcedureEventBoxAddress(box.Address))
                 {
-                    var ppi = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(box.Address);
+                    var procedureIdentifier = EventBoxHelper.GetProcedureIdentifierFromEventBoxAddress(box.Address);
 
                     // filter event subscriptions for the given event, by procedure
                     var filter = new NextWay.Entities.Marketplace.ProcedureProfile.GetAlertEventSubscriptionByPPIQueryParameters();
-                    filter.PPI = ppi;
+                    filter.PPI = procedureIdentifier;
                     filter.EventTypeName = node.EventTypeName;
                     filter.EventSourceType = node.SourceClassName;
 
